@@ -71,7 +71,7 @@ namespace IBM.TUAM.Reporting
                 {
                     structures += Convert.ToInt32(r["AccountLength"]).ToString() + ",";
                 }
-                structures = structures.Substring(0, structures.Length - 2);
+                structures = structures.Substring(0, structures.Length - 1);
                 parameters.Add("AccountCodeStructure", structures);
             }
             else
@@ -83,7 +83,7 @@ namespace IBM.TUAM.Reporting
                 {
                     structure += Convert.ToInt32(r["AccountLength"]).ToString() + ",";
                 }
-                structure = structure.Substring(0, structure.Length - 2);
+                structure = structure.Substring(0, structure.Length - 1);
                 parameters.Add("AccountCodeStructure", structure);
             }
             if (!parameters.ContainsKey("InvoiceLevel"))
