@@ -236,7 +236,7 @@ namespace IBM.TUAM.Reporting
             if (rr.IsAttachReport)
             {
                 ReportViewerManager viewerMgr = new ReportViewerManager();
-                attachReportLink = viewerMgr.PublishedReportPath("Reports", rr.FileExtension, location, subLocation,
+                attachReportLink = viewerMgr.PublishedReportPath("reports", rr.FileExtension, location, subLocation,
                     reportPeriod, report["ReportName"].ToString());
             }
             else if (rr.IsReportLink)
