@@ -50,6 +50,6 @@ insert into ReportDistributionParameter values
     (1, null, 1, 'DateKeyword', 'CURPERIOD'),
     (1, null, 1, 'InvoiceLevel', '2'),
     (1, null, 1, 'AccountCodeStart', 'LOWEST'),
-    (1, 3, 1, 'DateKeyword', 'CURYEAR'),
+    (1, 3, 1, 'DateKeyword', 'ALL'),
     (1, 3, 1, 'InvoiceLevel', '1'),
-    (2, null, 1, 'DateKeyword', 'ALL');
+    (2, null, 1, 'DateKeyword', 'CURYEAR');
