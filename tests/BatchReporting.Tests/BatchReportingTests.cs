@@ -64,7 +64,7 @@ namespace IBM.TUAM.Reporting.Tests
         }
 
         [Fact]
-        public void RequiredParameterWithoutValueIsNotPublished()
+        public void RequiredParameterWithoutValueOrGroupWithoutUsersIsNotPublished()
         {
             Batch.ClearMailsAndPublishedReports();
             Batch.Sql("insert into Report values (99, 'Required Test', 'Required.rdl');" +
@@ -81,10 +81,17 @@ namespace IBM.TUAM.Reporting.Tests
                 Assert.DoesNotContain(string.Format(BatchMessages.PARAMETER_IS_REQUIRED, "Department"), output);
                 Assert.False(Directory.Exists(new ConfigurationSettings().PublishedReportsPath));
                 Assert.Empty(Batch.Mails());
+
+                // a group without users has no one to run the report for
+                Batch.Sql("insert into UserGroup values ('EMPTY');" +
+                    "update ReportDistributionRequest set ReportID = 1, UserID = null, GroupID = 'EMPTY' where ReportCycleID = 99");
+                Assert.Equal(16, Batch.Run(out output, "RequiredTest"));
+                Assert.Contains(string.Format(BatchMessages.USER_IS_NOT_DEFINED, "EMPTY", 99, "EMPTY"), output);
+                Assert.False(Directory.Exists(new ConfigurationSettings().PublishedReportsPath));
             }
             finally
             {
-                Batch.Sql("delete from ReportDistributionRequest where ReportCycleID = 99;" +
+                Batch.Sql("delete from ReportDistributionRequest where ReportCycleID = 99; delete from UserGroup where GroupID = 'EMPTY';" +
                     "delete from ReportDistributionCycle where ReportCycleID = 99; delete from Report where ReportID = 99");
             }
         }

@@ -148,6 +148,7 @@ namespace IBM.TUAM.Reporting
                     object[] parameter = new object[] { subLocation, reportCycleID, subLocation };
                     TUAMLoggerFactory.Logger.Log(true, Level.FATAL, GetType(),
                         "ProcessReportRequest", "IBM.TUAM.Messages.BatchMessages", "USER_IS_NOT_DEFINED", parameter);
+                    this.EntireBatchSuccessful = false;
                     return result;
                 }
                 userID = users.Rows[0]["UserID"].ToString().Trim();
