@@ -22,7 +22,7 @@ namespace IBM.TUAM.Reporting
         public string getParameterValue(string key)
         {
             if (parameters.ContainsKey(key))
-                return parameters[key].ToString();
+                return parameters[key];
             return null;
         }
 
@@ -60,10 +60,10 @@ namespace IBM.TUAM.Reporting
             }
             if (parameters.ContainsKey("AccountCodeStructureName"))
             {
-                strucs = (DataTable)DataCollection.SelectAccountCodeStructure(parameters["AccountCodeStructureName"].ToString(), parameters["UserID"].ToString());
+                strucs = DataCollection.SelectAccountCodeStructure(parameters["AccountCodeStructureName"], parameters["UserID"]);
                 if (strucs.Rows.Count == 0)
                 {
-                    strucs = (DataTable)DataCollection.DefaultAcctStructureForUser(parameters["UserID"].ToString());
+                    strucs = DataCollection.DefaultAcctStructureForUser(parameters["UserID"]);
                     parameters["AccountCodeStructureName"] = strucs.Rows[0]["AccountStructureName"].ToString();
                 }
                 structures = null;
@@ -76,7 +76,7 @@ namespace IBM.TUAM.Reporting
             }
             else
             {
-                strucs = (DataTable)DataCollection.DefaultAcctStructureForUser(parameters["UserID"].ToString());
+                strucs = DataCollection.DefaultAcctStructureForUser(parameters["UserID"]);
                 parameters.Add("AccountCodeStructureName", strucs.Rows[0]["AccountStructureName"].ToString());
                 structure = null;
                 foreach (DataRow r in strucs.Rows)
@@ -92,13 +92,13 @@ namespace IBM.TUAM.Reporting
             }
             else
             {
-                strucs = (DataTable) DataCollection.SelectAccountCodeStructure(parameters["AccountCodeStructureName"].ToString(), parameters["UserID"].ToString());
-                if (int.Parse(parameters["InvoiceLevel"].ToString()) > strucs.Rows.Count)
+                strucs = DataCollection.SelectAccountCodeStructure(parameters["AccountCodeStructureName"], parameters["UserID"]);
+                if (int.Parse(parameters["InvoiceLevel"]) > strucs.Rows.Count)
                 {
                     parameters["InvoiceLevel"] = Convert.ToString(strucs.Rows.Count);
                 }
             }
-            strucs = (DataTable)DataCollection.SelectAccountCodeStructure(parameters["AccountCodeStructureName"].ToString(), parameters["UserID"].ToString());
+            strucs = DataCollection.SelectAccountCodeStructure(parameters["AccountCodeStructureName"], parameters["UserID"]);
             int levelToCheck = Convert.ToInt32(parameters["InvoiceLevel"]);
             int accountStart = Convert.ToInt32(strucs.Rows[levelToCheck - 1]["StartPosition"]);
             int accountLength = Convert.ToInt32(strucs.Rows[levelToCheck - 1]["AccountLength"]);
@@ -119,29 +119,29 @@ namespace IBM.TUAM.Reporting
             string dateEnd2 =null;
             if (parameters.ContainsKey("Year"))
             {
-                year = new DateTime(int.Parse((String)parameters["Year"]), 1, 1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                year = new DateTime(int.Parse(parameters["Year"]), 1, 1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 parameters["DateStart"] = year;
-                dateEnd2 = new DateTime(int.Parse((String)parameters["Year"]), 12, 31).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                dateEnd2 = new DateTime(int.Parse(parameters["Year"]), 12, 31).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 parameters["DateEnd"] = dateEnd2;
                 parameters.Add("YearStart", year);
                 parameters.Add("YearEnd", dateEnd2);
             }
             if (parameters.ContainsKey("AccountCodeStart"))
             {
-                if ((parameters["AccountCodeStart"].ToString() == "LOWEST") || (parameters["AccountCodeStart"].ToString().Trim().Length == 0))
+                if ((parameters["AccountCodeStart"] == "LOWEST") || (parameters["AccountCodeStart"].Trim().Length == 0))
                 {
-                    parameters["AccountCodeStart"] = "".PadRight(accountLength, Convert.ToChar(" "));
+                    parameters["AccountCodeStart"] = "".PadRight(accountLength, ' ');
                 }
             }
             else
             {
-                parameters.Add("AccountCodeStart", "".PadRight(accountLength, Convert.ToChar(" ")));
+                parameters.Add("AccountCodeStart", "".PadRight(accountLength, ' '));
             }
             conf = new ConfigurationSettings();
             highest = conf.LastSortedSequenceCharacter;
             if (parameters.ContainsKey("AccountCodeEnd"))
             {
-                if ((parameters["AccountCodeEnd"].ToString() == "HIGHEST") || (parameters["AccountCodeEnd"].ToString().Trim().Length == 0))
+                if ((parameters["AccountCodeEnd"] == "HIGHEST") || (parameters["AccountCodeEnd"].Trim().Length == 0))
                 {
                     parameters["AccountCodeEnd"] = "".PadRight(accountLength, highest);
                 }
@@ -160,7 +160,7 @@ namespace IBM.TUAM.Reporting
                 parameters.Add("InvoiceNumber", "1");
             }
 
-            strucs = (DataTable)DataCollection.SelectAccountCodeStructure(parameters["AccountCodeStructureName"].ToString(), parameters["UserID"].ToString());
+            strucs = DataCollection.SelectAccountCodeStructure(parameters["AccountCodeStructureName"], parameters["UserID"]);
             nextAvailable = 1;
             foreach (DataRow r in strucs.Rows)
             {
@@ -176,7 +176,7 @@ namespace IBM.TUAM.Reporting
             /* rate groups and rates for detail reports*/
             if (!parameters.ContainsKey("RateGroup4DetRpts"))
             {
-                rowTable = (DataTable)DataCollection.SelectUsedRateGroups();
+                rowTable = DataCollection.SelectUsedRateGroups();
                 if (rowTable.Rows.Count > 0)
                 {
                     rowCount = Convert.ToInt32(rowTable.Rows[0]["RateGroupID"]);
@@ -185,7 +185,7 @@ namespace IBM.TUAM.Reporting
             }
             if (parameters.ContainsKey("RateGroup4DetRpts"))
             {
-                rowTable = (DataTable)DataCollection.SelectUsedRates(int.Parse(parameters["RateGroup4DetRpts"]));
+                rowTable = DataCollection.SelectUsedRates(int.Parse(parameters["RateGroup4DetRpts"]));
                 rowCount = 1;
                 foreach (DataRow r in rowTable.Rows)
                 {
@@ -239,7 +239,7 @@ namespace IBM.TUAM.Reporting
             if (dateKeyword.Equals("ALL"))
             {
                 int startYear = 1998;
-                DataTable years = (DataTable)DataCollection.CalendarYears();
+                DataTable years = DataCollection.CalendarYears();
                 if (years != null && years.Rows.Count > 0)
                 {
                     startYear = (int)years.Rows[years.Rows.Count - 1][0];
@@ -249,7 +249,7 @@ namespace IBM.TUAM.Reporting
             }
             else if (dateKeyword.Equals("CURPERIOD"))
             {
-                DataTable period = (DataTable)DataCollection.CurrentPeriod();
+                DataTable period = DataCollection.CurrentPeriod();
                 if (period.Rows.Count == 1)
                 {
                     dateStart = DateUtil.ConvertDateToShortDisplay((DateTime)period.Rows[0]["PeriodBeginDate"]);
@@ -264,7 +264,7 @@ namespace IBM.TUAM.Reporting
             }
             else if (dateKeyword.Equals("PREPERIOD"))
             {
-                DataTable period = (DataTable)DataCollection.PreviousPeriod();
+                DataTable period = DataCollection.PreviousPeriod();
                 if (period.Rows.Count == 1)
                 {
                     dateStart = DateUtil.ConvertDateToShortDisplay((DateTime)period.Rows[0]["PeriodBeginDate"]);
