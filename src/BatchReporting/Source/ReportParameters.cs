@@ -36,8 +36,8 @@ namespace IBM.TUAM.Reporting
             DataTable strucs;
             string structures;
             string structure;
-            string terms;
-            string termStart;
+            string varDateStart;
+            string varDateEnd;
             DataTable rowTable;
             int rowCount;
             int nextAvailable;
@@ -115,16 +115,16 @@ namespace IBM.TUAM.Reporting
             parameters.Add("AccountLength", accountLength.ToString());
             parameters.Add("SubTotalLength", subTotalLength.ToString());
             /* process wildcard selections*/
-            string year = null;
-            string dateEnd2 =null;
+            string yearStart = null;
+            string yearEnd = null;
             if (parameters.ContainsKey("Year"))
             {
-                year = new DateTime(int.Parse(parameters["Year"]), 1, 1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-                parameters["DateStart"] = year;
-                dateEnd2 = new DateTime(int.Parse(parameters["Year"]), 12, 31).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-                parameters["DateEnd"] = dateEnd2;
-                parameters.Add("YearStart", year);
-                parameters.Add("YearEnd", dateEnd2);
+                yearStart = new DateTime(int.Parse(parameters["Year"]), 1, 1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                parameters["DateStart"] = yearStart;
+                yearEnd = new DateTime(int.Parse(parameters["Year"]), 12, 31).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                parameters["DateEnd"] = yearEnd;
+                parameters.Add("YearStart", yearStart);
+                parameters.Add("YearEnd", yearEnd);
             }
             if (parameters.ContainsKey("AccountCodeStart"))
             {
@@ -179,8 +179,7 @@ namespace IBM.TUAM.Reporting
                 rowTable = DataCollection.SelectUsedRateGroups();
                 if (rowTable.Rows.Count > 0)
                 {
-                    rowCount = Convert.ToInt32(rowTable.Rows[0]["RateGroupID"]);
-                    parameters.Add("RateGroup4DetRpts", rowCount.ToString());
+                    parameters.Add("RateGroup4DetRpts", Convert.ToInt32(rowTable.Rows[0]["RateGroupID"]).ToString());
                 }
             }
             if (parameters.ContainsKey("RateGroup4DetRpts"))
@@ -208,9 +207,9 @@ namespace IBM.TUAM.Reporting
             }
             if (parameters.ContainsKey("varDateKeyword") && parameters.ContainsKey("CompareToKeyword"))
             {
-                ProcessDateKeyword(parameters["varDateKeyword"], out terms, out termStart);
-                cmpPrdStart = DateTime.Parse(terms);
-                cmpPrdEnd = DateTime.Parse(termStart);
+                ProcessDateKeyword(parameters["varDateKeyword"], out varDateStart, out varDateEnd);
+                cmpPrdStart = DateTime.Parse(varDateStart);
+                cmpPrdEnd = DateTime.Parse(varDateEnd);
                 if (parameters["CompareToKeyword"].Equals("LASTMONTH"))
                 {
                     cmpPrdStart = cmpPrdStart.AddMonths(-1);
@@ -223,8 +222,8 @@ namespace IBM.TUAM.Reporting
                 }
                 cmpStrtStr = cmpPrdStart.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 cmpEndStr = cmpPrdEnd.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-                parameters.Add("varDateStart", terms);
-                parameters.Add("varDateEnd", termStart);
+                parameters.Add("varDateStart", varDateStart);
+                parameters.Add("varDateEnd", varDateEnd);
                 parameters.Add("varDateStart2", cmpStrtStr);
                 parameters.Add("varDateEnd2", cmpEndStr);
             }
