@@ -43,10 +43,6 @@ namespace IBM.TUAM.Reporting
             int nextAvailable;
             ConfigurationSettings conf;
             char highest;
-            string prdStart;
-            string prdEnd;
-            string dateStart;
-            string dateEnd;
             DateTime cmpPrdStart;
             DateTime cmpPrdEnd;
             string cmpStrtStr;
@@ -54,9 +50,7 @@ namespace IBM.TUAM.Reporting
             /* calculate the report parameters from a selection code*/
             if (parameters.ContainsKey("DateKeyword"))
             {
-                dateStart = null;
-                dateEnd = null;
-                ProcessDateKeyword(parameters["DateKeyword"], out dateStart, out dateEnd);
+                ProcessDateKeyword(parameters["DateKeyword"], out _, out _);
             }
             if (parameters.ContainsKey("AccountCodeStructureName"))
             {
@@ -203,7 +197,7 @@ namespace IBM.TUAM.Reporting
             /* period dates for comparison reports*/
             if (parameters.ContainsKey("YearPeriodStart"))
             {
-                ProcessDateKeyword(parameters["YearPeriodStart"], out prdStart, out prdEnd);
+                ProcessDateKeyword(parameters["YearPeriodStart"], out _, out _);
             }
             if (parameters.ContainsKey("varDateKeyword") && parameters.ContainsKey("CompareToKeyword"))
             {
