@@ -30,11 +30,11 @@ namespace IBM.TUAM.Reporting
             {
                 if (args[0].CompareTo("ALL") == 0)
                 {
-                    reporting.ProcessReportDistributionCyles();
+                    reporting.ProcessReportDistributionCycles();
                 }
                 else
                 {
-                    reporting.ProcessReportDistributionCycle(args[0].ToString());
+                    reporting.ProcessReportDistributionCycle(args[0]);
                 }
             }
             if (reporting.EntireBatchSuccessful)
@@ -55,7 +55,7 @@ namespace IBM.TUAM.Reporting
             set { entireBatchSuccessful = value; }
         }
 
-        private void ProcessReportDistributionCyles()
+        private void ProcessReportDistributionCycles()
         {
             DataTable cycles = DataCollection.SelectReportDistributionCycles();
             string cycleName;
@@ -101,7 +101,7 @@ namespace IBM.TUAM.Reporting
 
                 DataTable currentPeriod = DataCollection.CurrentPeriod();
                 string reportPeriod = currentPeriod.Rows[0]["Year"].ToString() +
-                    currentPeriod.Rows[0]["Period"].ToString().PadLeft(2, Convert.ToChar("0"));
+                    currentPeriod.Rows[0]["Period"].ToString().PadLeft(2, '0');
 
                 bool success = ProcessReportRequest(cycle.Rows[0]["WebSiteCIMS"].ToString(), reportCycleID, request,
                     location, subLocation, reportPeriod);
@@ -333,7 +333,7 @@ namespace IBM.TUAM.Reporting
 
             DataTable currentPeriod = DataCollection.CurrentPeriod();
             string reportPeriod = currentPeriod.Rows[0]["Year"].ToString() +
-                currentPeriod.Rows[0]["Period"].ToString().PadLeft(2, Convert.ToChar("0"));
+                currentPeriod.Rows[0]["Period"].ToString().PadLeft(2, '0');
 
             string webSiteLink = "  <a href='" + cycle["WebSiteCIMS"].ToString().Trim() + "'>" +
                     BatchMessages.TUAM_WEB_REPORTING + "</a>  ";
